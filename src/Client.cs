@@ -345,7 +345,8 @@ class Client
                 using (var ws = new ClientWebSocket())
                 {
                     ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
-                    await ws.ConnectAsync(new Uri("wss://relay.example/ws/agent"), closing.Token);
+                    // AGENT_SERVER, when set, points the agent at another relay, e.g. one on this machine.
+                    await ws.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("AGENT_SERVER") ?? Program.DefaultServer), closing.Token);
                     socket = ws;
                     delay = 1000;
                     Send("hello " + secret + " " + pin + RunIdentity.LinkPart());
