@@ -319,10 +319,12 @@ class Client
     {
         var w = socket;
         if (w == null || w.State != WebSocketState.Open) return;
-        // Navbat kutmaydi
+        // Navbat kutmaydi. The place in line is taken here, in call order, so "granted" goes out
+        // before "screens"; only the sending runs in the background.
+        Task turn = sendLock.WaitAsync();
         _ = Task.Run(async () =>
         {
-            await sendLock.WaitAsync();
+            await turn;
             try
             {
                 await w.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)),
