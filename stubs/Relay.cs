@@ -3,9 +3,11 @@
 // the helper from its standard input.
 //   mono Relay.exe PORT    listens on ws://127.0.0.1:PORT/ws/agent; a new agent replaces the old one
 // Lines marked "<" came from the agent, lines marked ">" went to it. Each line read from standard
-// input is sent as it is ("view QWxp v1", "start QWxp v1", "mm 100 200", "stop"). The latest
-// screen frame is kept in frame.jpg in the working folder.
+// input is sent as it is ("view QWxp v1", "start QWxp v1", "mm 100 200", "stop"), except
+// "send PATH", which offers that file to the agent. The latest screen frame is kept in frame.jpg
+// and files from the agent in received/, both in the working folder.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -16,9 +18,19 @@ using System.Threading;
 
 static class Relay
 {
+    /// <summary>
+    /// 48 KiB becomes 65,536 Base64 characters, under the agent's limit of 100,000 a message.
+    /// </summary>
+    const int FileChunk = 48 * 1024;
     static readonly object sendLock = new object();
     static readonly Random random = new Random();
     static WebSocket agent;
+    /// <summary>
+    /// Files offered to the agent with "send", by id, until it answers fok.
+    /// </summary>
+    static readonly Dictionary<string, string> offered = new Dictionary<string, string>();
+    static readonly Dictionary<string, string> arrivingNames = new Dictionary<string, string>();
+    static readonly Dictionary<string, MemoryStream> arriving = new Dictionary<string, MemoryStream>();
 
     static void Main(string[] args)
     {
@@ -38,7 +50,11 @@ static class Relay
     static void ReadCommands()
     {
         string line;
-        while ((line = Console.ReadLine()) != null) Send(line);
+        while ((line = Console.ReadLine()) != null)
+        {
+            if (line.StartsWith("send ")) Offer(line.Substring(5));
+            else Send(line);
+        }
     }
 
     static void Serve(TcpClient tcp)
@@ -109,6 +125,60 @@ static class Relay
         Console.WriteLine("< " + line);
         string[] p = line.Split(' ');
         if (p[0] == "hello") Send("code " + random.Next(1000000000).ToString("D9"));
+        else if (p[0] == "fb" && p.Length == 4)
+        {
+            arrivingNames[p[1]] = Encoding.UTF8.GetString(Convert.FromBase64String(p[3]));
+            arriving[p[1]] = new MemoryStream();
+            Send("fok " + p[1]);
+        }
+        else if (p[0] == "fc" && p.Length == 3 && arriving.ContainsKey(p[1]))
+        {
+            byte[] data = Convert.FromBase64String(p[2]);
+            arriving[p[1]].Write(data, 0, data.Length);
+            Send("fack " + p[1]);
+        }
+        else if (p[0] == "fe" && p.Length == 2 && arriving.ContainsKey(p[1]))
+        {
+            Directory.CreateDirectory("received");
+            string path = Path.GetFullPath(Path.Combine("received", Path.GetFileName(arrivingNames[p[1]].Replace('\\', '/'))));
+            File.WriteAllBytes(path, arriving[p[1]].ToArray());
+            arriving.Remove(p[1]);
+            Console.WriteLine("saved " + path);
+            Send("fdone " + p[1]);
+        }
+        else if (p[0] == "fok" && p.Length == 2)
+        {
+            string path;
+            lock (offered)
+            {
+                if (!offered.TryGetValue(p[1], out path)) return;
+                offered.Remove(p[1]);
+            }
+            new Thread(() => SendChunks(p[1], path)) { IsBackground = true }.Start();
+        }
+    }
+
+    static void Offer(string path)
+    {
+        if (!File.Exists(path))
+        {
+            Console.WriteLine("! no such file: " + path);
+            return;
+        }
+        string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+        lock (offered) offered[id] = path;
+        Send("fb " + id + " " + new FileInfo(path).Length + " " + Convert.ToBase64String(Encoding.UTF8.GetBytes(Path.GetFileName(path))));
+    }
+
+    static void SendChunks(string id, string path)
+    {
+        using (FileStream file = File.OpenRead(path))
+        {
+            byte[] chunk = new byte[FileChunk];
+            int n;
+            while ((n = file.Read(chunk, 0, chunk.Length)) > 0) Send("fc " + id + " " + Convert.ToBase64String(chunk, 0, n));
+        }
+        Send("fe " + id);
     }
 
     static void Send(string line)

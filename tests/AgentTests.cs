@@ -50,7 +50,7 @@ public class AgentTests
             string[] got = s.Printed().Where(l => l.StartsWith("< ")).ToArray();
             Assert.Equal("< granted", got[1]);
             Assert.Matches("^< screens [1-9]$", got[2]);
-            byte[] frame = File.ReadAllBytes(Path.Combine(s.Folder, "frame.jpg"));
+            byte[] frame = File.ReadAllBytes(Path.Combine(s.RelayFolder, "frame.jpg"));
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, frame.Take(2));
         }
         using (Session s = new Session())

@@ -18,6 +18,7 @@ sealed class Session : IDisposable
     public static readonly string AgentExe = Path.Combine(Built("src"), "Agent.exe");
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "agent-test-" + Guid.NewGuid().ToString("N"));
     public readonly string LogPath;
+    public readonly string RelayFolder;
     readonly List<string> lines = new List<string>();
     readonly int port;
     readonly Process agent;
@@ -28,6 +29,7 @@ sealed class Session : IDisposable
     {
         Directory.CreateDirectory(Folder);
         LogPath = Path.Combine(Folder, "log.txt");
+        RelayFolder = Directory.CreateDirectory(Path.Combine(Folder, "relay")).FullName;
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -56,7 +58,7 @@ sealed class Session : IDisposable
         ProcessStartInfo info = new ProcessStartInfo("mono", Quote(Path.Combine(Built("stubs"), "Relay.exe")) + " " + port);
         info.UseShellExecute = false;
         info.RedirectStandardInput = info.RedirectStandardOutput = true;
-        info.WorkingDirectory = Folder;
+        info.WorkingDirectory = RelayFolder;
         relay = Process.Start(info);
         relay.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
         relay.BeginOutputReadLine();
