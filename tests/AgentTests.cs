@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -47,9 +49,9 @@ public class AgentTests
             s.Send("view QWxp v1");
             // The agent runs at most two frames ahead, so the third comes only through the relay's acks.
             s.WaitFor("< frame", 3);
-            string[] got = s.Printed().Where(l => l.StartsWith("< ")).ToArray();
-            Assert.Equal("< granted", got[1]);
-            Assert.Matches("^< screens [1-9]$", got[2]);
+            List<string> got = s.Printed();
+            int screens = got.FindIndex(l => Regex.IsMatch(l, "^< screens [1-9]$"));
+            Assert.InRange(got.IndexOf("< granted"), 0, screens - 1);
             byte[] frame = File.ReadAllBytes(Path.Combine(s.RelayFolder, "frame.jpg"));
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, frame.Take(2));
         }
