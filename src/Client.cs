@@ -128,13 +128,15 @@ class Client
             string safe = SafeName(name);
             bool busy;
             // Only one incoming file may be open at a time. A second offer while one is running is
-            // refused with fno.
-            lock (fileLock) busy = inId != null;
+            // refused with fno. The id is taken in the same lock as the check, so an offer that
+            // comes while the owner is still asked about the first is refused too.
+            lock (fileLock) { busy = inId != null; if (!busy) inId = id; }
             // The owner may stop control while the file dialog is open, so granted is checked
             // again after AskFile returns.
             if (busy || size < 0 || size > MaxFile || !granted || !withViewer
                 || !ui.AskFile(activeName, safe, size) || !granted)
             {
+                if (!busy) lock (fileLock) if (inId == id) inId = null;
                 Send("fno " + id);
                 return;
             }
@@ -210,7 +212,9 @@ class Client
     // Egasi yuboradigan fayl. Chiqish va kirish bir vaqtda ishlaydi.
     public void SendFile(string path)
     {
-        if (!granted || !withViewer || outId != null) return;
+        // An empty outId holds the place until SendFileNow sets the real id, so a second send
+        // started before that is refused here too.
+        if (!granted || !withViewer || Interlocked.CompareExchange(ref outId, "", null) != null) return;
         new Thread(() => SendFileNow(path)) { IsBackground = true }.Start();
     }
 
