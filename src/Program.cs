@@ -20,23 +20,22 @@ internal static class Program
         // "--auto-accept" so'rovnomalarga o'zi rozi deydi — test mashinasi tekshiruvida kerak bo'ladi
         string dryLog = null;
         bool autoAccept = false;
-        int argsCount;
         // --auto-accept and --send-file are honoured only if --dry-run came earlier in the
         // arguments.
-        for (argsCount = 0; argsCount < args.Length; argsCount++)
+        for (int i = 0; i < args.Length; i++)
         {
             // A --dry-run with no following value is ignored.
-            if (args[argsCount] == "--dry-run" && argsCount + 1 < args.Length)
+            if (args[i] == "--dry-run" && i + 1 < args.Length)
             {
-                dryLog = args[++argsCount];
+                dryLog = args[++i];
             }
-            else if (args[argsCount] == "--auto-accept" && dryLog != null)
+            else if (args[i] == "--auto-accept" && dryLog != null)
             {
                 autoAccept = true;
             }
-            else if (args[argsCount] == "--send-file" && argsCount + 1 < args.Length && dryLog != null)
+            else if (args[i] == "--send-file" && i + 1 < args.Length && dryLog != null)
             {
-                AgentForm.TestSendFile = args[++argsCount];
+                AgentForm.TestSendFile = args[++i];
             }
         }
         // OR adds TLS 1.2 to the enabled protocols without removing others; .NET 4.5 does not
