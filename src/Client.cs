@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.WebSockets;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -108,17 +107,17 @@ class Client
 
     static string SafeName(string name)
     {
-        string base_ = name.Replace('\\', '/');
-        base_ = base_.Substring(base_.LastIndexOf('/') + 1);
-        foreach (char bad in Path.GetInvalidFileNameChars()) base_ = base_.Replace(bad, '_');
-        base_ = base_.Trim().TrimEnd('.');
+        string clean = name.Replace('\\', '/');
+        clean = clean.Substring(clean.LastIndexOf('/') + 1);
+        foreach (char bad in Path.GetInvalidFileNameChars()) clean = clean.Replace(bad, '_');
+        clean = clean.Trim().TrimEnd('.');
         // Qurilmalar nomi faylni ochilmas qilib qo'yadi - oldiga "fayl_" qo'shiladi
-        string up = Path.GetFileNameWithoutExtension(base_).ToUpperInvariant();
+        string up = Path.GetFileNameWithoutExtension(clean).ToUpperInvariant();
         // A name like "CON.txt" becomes "fayl_CON.txt". An empty name becomes just "fayl_".
-        if (base_.Length == 0 || up == "CON" || up == "PRN" || up == "AUX" || up == "NUL"
-            || (up.Length == 4 && (up.StartsWith("COM") || up.StartsWith("LPT")))) base_ = "fayl_" + base_;
+        if (clean.Length == 0 || up == "CON" || up == "PRN" || up == "AUX" || up == "NUL"
+            || (up.Length == 4 && (up.StartsWith("COM") || up.StartsWith("LPT")))) clean = "fayl_" + clean;
         // The last 120 characters are kept so the extension survives.
-        return base_.Length > 120 ? base_.Substring(base_.Length - 120) : base_;
+        return clean.Length > 120 ? clean.Substring(clean.Length - 120) : clean;
     }
 
     void BeginIncoming(string id, long size, string name)
@@ -397,7 +396,7 @@ class Client
         string[] p = line.Split(' ');
         // Split always returns at least one element, so p[0] exists even for an empty message.
         if (p[0] == "code") { if (p.Length == 2) { ui.ShowCode(p[1], pin); input.Note("CODE " + p[1] + " " + pin); } return; }
-        if (p[0] == "ack") { System.Threading.Interlocked.Increment(ref credits); return; }
+        if (p[0] == "ack") { Interlocked.Increment(ref credits); return; }
         if (p[0] == "fb")
         {
             if (p.Length != 4) return;
