@@ -437,16 +437,16 @@ class Client
             Task.Run(() =>
             {
                 bool known; lock (trusted) known = trusted.Contains(who);
-                // 0 means refused and 2 also remembers the viewer id who. A remembered viewer is
-                // not asked again and counts as 2. Any other value grants this session only.
-                int answer = 2;
+                // Deny refuses and UntilClosed also remembers the viewer id who. A remembered viewer
+                // is not asked again and counts as UntilClosed. Once grants this session only.
+                int answer = AgentForm.UntilClosed;
                 if (!known)
                 {
                     input.Note("ASK");
                     answer = ui.AskOwner(name);
-                    if (answer == 2) lock (trusted) trusted.Add(who);
+                    if (answer == AgentForm.UntilClosed) lock (trusted) trusted.Add(who);
                 }
-                if (answer != 0)
+                if (answer != AgentForm.Deny)
                 {
                     granted = true;
                     activeName = name;
