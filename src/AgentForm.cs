@@ -128,7 +128,7 @@ internal class AgentForm : Form
         base.OnHandleCreated(e);
         // MOD_NOREPEAT keeps a held key combination from firing repeatedly. The client starts only
         // once a handle exists, so its background calls can be marshalled through Invoke.
-        RegisterHotKey(Handle, HotkeyId, MOD_CONTROL | MOD_ALT | MOD_NOREPEAT, 0x51);
+        RegisterHotKey(Handle, HotkeyId, MOD_CONTROL | MOD_ALT | MOD_NOREPEAT, (uint)Keys.Q);
         client.Start();
     }
 
